@@ -54,16 +54,18 @@ public class UpdaterTests : IDisposable
     {
         var ok = Publicar("ok.txt", "igual");
         var velho = Publicar("velho.txt", "novo!");
+        var curto = Publicar("curto.txt", "tamanho novo");
         var falta = Publicar("sub pasta/arquivo novo.txt", "conteúdo");
         File.WriteAllText(Path.Combine(_jogo, "ok.txt"), "igual");
         File.WriteAllText(Path.Combine(_jogo, "velho.txt"), "velho");
+        File.WriteAllText(Path.Combine(_jogo, "curto.txt"), "tamanho");
         File.WriteAllText(Path.Combine(_servida, "versao.json"),
-            System.Text.Json.JsonSerializer.Serialize(NovoManifesto(ok, velho, falta)));
+            System.Text.Json.JsonSerializer.Serialize(NovoManifesto(ok, velho, curto, falta)));
         var updater = NovoUpdater();
 
         var m = await updater.BaixarManifestoAsync();
         var pendentes = await updater.VerificarAsync(m);
-        Assert.Equal(new[] { "velho.txt", "sub pasta/arquivo novo.txt" }, pendentes.Select(a => a.path));
+        Assert.Equal(new[] { "velho.txt", "curto.txt", "sub pasta/arquivo novo.txt" }, pendentes.Select(a => a.path));
         Assert.Equal(0, updater.VersaoLocal());
 
         await updater.BaixarArquivosAsync(m, pendentes);
