@@ -63,8 +63,11 @@ public static class Desinstalador
         try
         {
             var bat = Path.Combine(Path.GetTempPath(), "solvetor_remover.bat");
+            var pid = Environment.ProcessId;
             var script = "@echo off\r\n" +
+                         ":espera\r\n" +
                          "timeout /t 2 /nobreak >nul\r\n" +
+                         "tasklist /nh /fi \"PID eq " + pid + "\" | find \"" + pid + "\" >nul && goto espera\r\n" +
                          "rmdir /s /q \"" + gameDir + "\"\r\n" +
                          "del \"%~f0\"\r\n";
             File.WriteAllText(bat, script);

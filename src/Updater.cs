@@ -137,6 +137,7 @@ public class Updater
                     {
                         await dst.WriteAsync(buffer.AsMemory(0, lidos), tk);
                         feitos += lidos;
+                        ctsArquivo.CancelAfter(TimeSpan.FromMinutes(5));
                         prog?.Report(new ProgressoUpdate
                         {
                             Fase = "Baixando",
