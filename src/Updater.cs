@@ -111,9 +111,9 @@ public class Updater
             var dir = Path.GetDirectoryName(destino)!;
             Directory.CreateDirectory(dir);
 
-            string segmentoCodificado = string.Join("/",
+            string caminhoCodificado = string.Join("/",
                 arq.path.Replace('\\', '/').Split('/').Select(Uri.EscapeDataString));
-            string url = baseUrl + segmentoCodificado;
+            string url = baseUrl + caminhoCodificado;
 
             string tmp = destino + ".baixando";
             long baseFeitos = feitos;
