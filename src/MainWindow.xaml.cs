@@ -62,8 +62,7 @@ public partial class MainWindow : Window
         Dispatcher.Invoke(() =>
         {
             var larguraTotal = (BarraFill.Parent as FrameworkElement)?.ActualWidth ?? 400;
-            double w = Math.Max(0, Math.Min(1, pct / 100.0)) * larguraTotal;
-            BarraFill.Width = w;
+            BarraFill.Width = Math.Max(0, Math.Min(1, pct / 100.0)) * larguraTotal;
             TxtPct.Text = pct > 0 ? $"{pct:0}%" : "";
         });
     }
